@@ -1,0 +1,6 @@
+namespace RemoteVault.Core.Services;
+
+public interface IProviderCatalog
+{
+    IReadOnlyList<ProviderOption> GetProviders();
+}
