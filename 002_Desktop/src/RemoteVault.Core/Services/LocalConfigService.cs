@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RemoteVault.Contracts.Models;
-using RemoteVault.Contracts.Services;
 
 namespace RemoteVault.Core.Services;
 

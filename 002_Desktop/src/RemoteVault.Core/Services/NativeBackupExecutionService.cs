@@ -1,4 +1,3 @@
-using RemoteVault.Contracts.DesktopAuthority;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;

@@ -3,8 +3,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
-using global::RemoteVault.Contracts.Models;
-using global::RemoteVault.Contracts.Services;
 
 namespace RemoteVault.Core.Services;
 
