@@ -624,12 +624,12 @@ public sealed class NativeBackupExecutionService : IBackupExecutionService
     private static bool GlobMatch(string value, string pattern)
     {
         var normalizedPattern = pattern.Replace("\\", "/");
-        var regex = "^" +
-            Regex.Escape(normalizedPattern)
+        var regex = "(^|/)" +
+            Regex.Escape(normalizedPattern.TrimEnd('/'))
                 .Replace("\\*\\*", ".*")
                 .Replace("\\*", "[^/]*")
                 .Replace("\\?", ".") +
-            "$";
+            (normalizedPattern.EndsWith('/') ? "/" : "$");
 
         return Regex.IsMatch(value, regex, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
