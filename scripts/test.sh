@@ -1,7 +1,69 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests on a clean checkout.
+# Builds the solution and runs the tests on a clean checkout. It first installs and starts, on
+# loopback only, the local stand-ins the tests talk to, and stops them when the tests end:
+#   S3-compatible storage  -> moto's server (Python package moto)
+#   Azure Blob storage     -> Azurite (npm package azurite)
 set -euo pipefail
 cd "$(dirname "$0")/.."
+ROOT="$PWD"
+TOOLS="$ROOT/.tools"
+RUN="$(mktemp -d)"
+PIDS=()
+
+cleanup() {
+    for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null || true; done
+    rm -rf "$RUN"
+}
+trap cleanup EXIT
+
+free_port() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",0)); print(s.getsockname()[1])'; }
+
+wait_for_port() {
+    for _ in $(seq 1 60); do
+        if python3 -c "import socket,sys; socket.create_connection(('127.0.0.1',$1),1)" 2>/dev/null; then return 0; fi
+        sleep 0.5
+    done
+    echo "service on port $1 did not start" >&2
+    return 1
+}
+
+mkdir -p "$TOOLS"
+
+# moto's server needs flask_cors, which only Debian serves for this Python: unpack its package.
+if [ ! -d "$TOOLS/flask-cors/usr/lib/python3/dist-packages/flask_cors" ]; then
+    (cd "$RUN" && apt-get download python3-flask-cors >/dev/null 2>&1 || { apt-get update -qq && apt-get download python3-flask-cors; })
+    dpkg -x "$RUN"/python3-flask-cors_*.deb "$TOOLS/flask-cors"
+fi
+
+if [ ! -x "$TOOLS/node_modules/.bin/azurite-blob" ]; then
+    npm install --prefix "$TOOLS" --no-audit --no-fund --silent azurite@3.35.0
+fi
+
+# One self-signed certificate for both servers; the test process trusts it through SSL_CERT_FILE.
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=localhost" \
+    -keyout "$RUN/key.pem" -out "$RUN/cert.pem" \
+    -addext "subjectAltName=DNS:localhost,DNS:devstoreaccount1.blob.localhost,IP:127.0.0.1" \
+    -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null
+grep -q "devstoreaccount1.blob.localhost" /etc/hosts || echo "127.0.0.1 devstoreaccount1.blob.localhost" >> /etc/hosts
+
+S3_PORT="$(free_port)"
+PYTHONPATH="$TOOLS/flask-cors/usr/lib/python3/dist-packages" \
+    python3 -m moto.server -H 127.0.0.1 -p "$S3_PORT" --ssl-cert "$RUN/cert.pem" --ssl-key "$RUN/key.pem" \
+    >"$RUN/moto.log" 2>&1 &
+PIDS+=($!)
+
+AZURE_PORT="$(free_port)"
+"$TOOLS/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort "$AZURE_PORT" \
+    --cert "$RUN/cert.pem" --key "$RUN/key.pem" --location "$RUN/azurite" --silent --skipApiVersionCheck \
+    >"$RUN/azurite.log" 2>&1 &
+PIDS+=($!)
+
+wait_for_port "$S3_PORT"
+wait_for_port "$AZURE_PORT"
+
+export SSL_CERT_FILE="$RUN/cert.pem"
+export RV_TEST_S3_ENDPOINT="localhost:$S3_PORT"
+export RV_TEST_AZURE_ENDPOINT="blob.localhost:$AZURE_PORT"
 
 dotnet build RemoteVault.sln
 dotnet test RemoteVault.sln --no-build
