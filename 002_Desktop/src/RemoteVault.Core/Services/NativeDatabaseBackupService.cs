@@ -513,7 +513,7 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
             return stdout
                 .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(line => line.Trim())
-                .Where(line => !string.IsNullOrWhiteSpace(line) && !string.Equals(line, "name", StringComparison.OrdinalIgnoreCase))
+                .Where(line => !string.IsNullOrWhiteSpace(line) && !string.Equals(line, "name", StringComparison.OrdinalIgnoreCase) && !line.All(ch => ch == '-'))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(line => line, StringComparer.OrdinalIgnoreCase)
                 .ToList();
