@@ -3,6 +3,9 @@
 # loopback only, the local stand-ins the tests talk to, and stops them when the tests end:
 #   S3-compatible storage  -> moto's server (Python package moto)
 #   Azure Blob storage     -> Azurite (npm package azurite)
+#   MySQL / MariaDB        -> MariaDB from Debian (mariadb-server, mariadb-client)
+#   PostgreSQL             -> PostgreSQL from Debian (postgresql)
+#   SQL Server, sqlcmd     -> stubs/sqlcmd
 set -euo pipefail
 cd "$(dirname "$0")/.."
 ROOT="$PWD"
@@ -28,6 +31,11 @@ wait_for_port() {
 }
 
 mkdir -p "$TOOLS"
+
+if ! command -v mariadbd >/dev/null || ! command -v mysqldump >/dev/null || ! ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server mariadb-client postgresql >/dev/null
+fi
 
 # moto's server needs flask_cors, which only Debian serves for this Python: unpack its package.
 if [ ! -d "$TOOLS/flask-cors/usr/lib/python3/dist-packages/flask_cors" ]; then
@@ -58,12 +66,46 @@ AZURE_PORT="$(free_port)"
     >"$RUN/azurite.log" 2>&1 &
 PIDS+=($!)
 
+# MariaDB with a test user that has a password, and a small database.
+MYSQL_PORT="$(free_port)"
+mariadb-install-db --no-defaults --datadir="$RUN/mysql" --user=root >"$RUN/mysql-install.log" 2>&1
+mariadbd --no-defaults --datadir="$RUN/mysql" --socket="$RUN/mysql.sock" --port="$MYSQL_PORT" \
+    --bind-address=127.0.0.1 --user=root --pid-file="$RUN/mysql.pid" --log-error="$RUN/mysql.err" &
+PIDS+=($!)
+
+# PostgreSQL runs as its own user, in a cluster of its own.
+PG_PORT="$(free_port)"
+PGBIN="$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)"
+PGDIR="$(mktemp -d)"
+chown postgres:postgres "$PGDIR"
+chmod 755 "$PGDIR"
+as_postgres() { runuser -u postgres -- "$@"; }
+as_postgres "$PGBIN/initdb" -D "$PGDIR/data" -U postgres --auth-local=trust --auth-host=scram-sha-256 >"$RUN/pg-init.log"
+as_postgres "$PGBIN/pg_ctl" -D "$PGDIR/data" -l "$PGDIR/log" -w -o "-p $PG_PORT -k $PGDIR -c listen_addresses=127.0.0.1" start >/dev/null
+trap 'as_postgres "$PGBIN/pg_ctl" -D "$PGDIR/data" -m fast stop >/dev/null 2>&1 || true; rm -rf "$PGDIR"; cleanup' EXIT
+
 wait_for_port "$S3_PORT"
 wait_for_port "$AZURE_PORT"
+wait_for_port "$MYSQL_PORT"
+
+mariadb --no-defaults -S "$RUN/mysql.sock" -u root -e "
+    CREATE USER 'rvtest'@'127.0.0.1' IDENTIFIED BY 'rv-pass';
+    GRANT ALL PRIVILEGES ON *.* TO 'rvtest'@'127.0.0.1';
+    CREATE DATABASE rvshop;
+    CREATE TABLE rvshop.rv_orders (id INT PRIMARY KEY, item VARCHAR(40));
+    INSERT INTO rvshop.rv_orders VALUES (1, 'lamp');"
+for sql in "CREATE USER rvtest PASSWORD 'rv-pass' SUPERUSER" "CREATE DATABASE rvshop OWNER rvtest"; do
+    as_postgres psql -h "$PGDIR" -p "$PG_PORT" -U postgres -qc "$sql"
+done
+PGPASSWORD=rv-pass psql -h 127.0.0.1 -p "$PG_PORT" -U rvtest -d rvshop -qc \
+    "CREATE TABLE rv_orders (id INT PRIMARY KEY, item TEXT); INSERT INTO rv_orders VALUES (1, 'lamp');"
 
 export SSL_CERT_FILE="$RUN/cert.pem"
 export RV_TEST_S3_ENDPOINT="localhost:$S3_PORT"
 export RV_TEST_AZURE_ENDPOINT="blob.localhost:$AZURE_PORT"
+export RV_TEST_MYSQL_PORT="$MYSQL_PORT" RV_TEST_MYSQLDUMP="$(command -v mysqldump)"
+export RV_TEST_PG_PORT="$PG_PORT" RV_TEST_PG_DUMP="$PGBIN/pg_dump"
+export RV_TEST_SQLCMD="$ROOT/stubs/sqlcmd"
 
 dotnet build RemoteVault.sln
 dotnet test RemoteVault.sln --no-build
