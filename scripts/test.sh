@@ -6,6 +6,7 @@
 #   MySQL / MariaDB        -> MariaDB from Debian (mariadb-server, mariadb-client)
 #   PostgreSQL             -> PostgreSQL from Debian (postgresql)
 #   SQL Server, sqlcmd     -> stubs/sqlcmd
+#   Task Scheduler         -> stubs/schtasks (on PATH)
 set -euo pipefail
 cd "$(dirname "$0")/.."
 ROOT="$PWD"
@@ -106,6 +107,7 @@ export RV_TEST_AZURE_ENDPOINT="blob.localhost:$AZURE_PORT"
 export RV_TEST_MYSQL_PORT="$MYSQL_PORT" RV_TEST_MYSQLDUMP="$(command -v mysqldump)"
 export RV_TEST_PG_PORT="$PG_PORT" RV_TEST_PG_DUMP="$PGBIN/pg_dump"
 export RV_TEST_SQLCMD="$ROOT/stubs/sqlcmd"
+export PATH="$ROOT/stubs:$PATH"
 
 dotnet build RemoteVault.sln
 dotnet test RemoteVault.sln --no-build
