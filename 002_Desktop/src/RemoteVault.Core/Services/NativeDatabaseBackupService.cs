@@ -1082,7 +1082,7 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
         }
     }
 
-    private static int GetDefaultPort(string? dbType)
+    public static int GetDefaultPort(string? dbType)
     {
         return (dbType ?? string.Empty).Trim().ToLowerInvariant() switch
         {
