@@ -17,7 +17,9 @@ public partial class MainWindow : Window
     public MainWindow(ShellViewModel viewModel)
     {
         ViewModel = viewModel;
+        DataContext = viewModel;
         InitializeComponent();
+        Loaded += (_, _) => ViewModel.RefreshCommand.Execute(null);
         TrySetWindowIcon();
 
         var buildVersion = typeof(MainWindow).Assembly.GetName().Version;
