@@ -71,7 +71,7 @@ PIDS+=($!)
 MYSQL_PORT="$(free_port)"
 mariadb-install-db --no-defaults --datadir="$RUN/mysql" --user=root >"$RUN/mysql-install.log" 2>&1
 mariadbd --no-defaults --datadir="$RUN/mysql" --socket="$RUN/mysql.sock" --port="$MYSQL_PORT" \
-    --bind-address=127.0.0.1 --user=root --pid-file="$RUN/mysql.pid" --log-error="$RUN/mysql.err" &
+    --bind-address=127.0.0.1 --user=root --pid-file="$RUN/mysql.pid" --log-error="$RUN/mysql.err" >"$RUN/mysql.out" 2>&1 &
 PIDS+=($!)
 
 # PostgreSQL runs as its own user, in a cluster of its own.
