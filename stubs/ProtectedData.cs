@@ -63,11 +63,6 @@ public static class ProtectedData
             Directory.CreateDirectory(folder);
             var key = RandomNumberGenerator.GetBytes(32);
             File.WriteAllBytes(keyPath, key);
-            if (!OperatingSystem.IsWindows())
-            {
-                File.SetUnixFileMode(keyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-            }
-
             return key;
         }
     }

@@ -19,7 +19,6 @@ internal static class TestEnvironment
     {
         Directory.CreateDirectory(Path.Combine(Root, "appdata"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "appdata"));
-        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(Root, "appdata"));
     }
 
     /// <summary>Removes the app's own files so a test starts as on a new profile.</summary>
