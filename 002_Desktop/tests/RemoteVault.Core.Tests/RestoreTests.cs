@@ -63,6 +63,9 @@ public sealed class RestoreTests
     public async Task Earlier_version_is_listed_and_restored_and_a_date_restores_the_content_of_that_time()
     {
         var (config, docs) = await BackedUpDocsAsync();
+        // As a user picks a date in the picker: a moment between the two backups.
+        await Task.Delay(1100);
+        var cutoff = DateTime.Now;
         await Task.Delay(1100);
         StorageFixture.Write(docs, "a.txt", "alpha, second version");
         StorageFixture.Write(docs, "sub/b.txt", "bravo, second version");
@@ -95,7 +98,6 @@ public sealed class RestoreTests
         Assert.Equal(Path.Combine(versionDestination, expectedName), restored.DestinationPath);
         Assert.Equal("alpha", File.ReadAllText(restored.DestinationPath!));
 
-        var cutoff = DateTime.Parse(earlier.DateTime);
         var byDate = TestEnvironment.NewFolder("bydate");
         var asOf = await RestoreByTimestampAsync(configPath, byDate, cutoff, [root + "/sub"],
             [new RestoreTimestampFileItem { ParentRemote = root, FileName = "a.txt", RelativePath = "a.txt" }]);
