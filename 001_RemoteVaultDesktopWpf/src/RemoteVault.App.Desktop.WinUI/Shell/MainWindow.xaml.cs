@@ -95,6 +95,7 @@ public partial class MainWindow : Window
                 return;
             }
 
+            ViewModel.RefreshCommand.Execute(null);
             switch (item.Tag?.ToString())
             {
                 case "home":

@@ -193,7 +193,6 @@ public partial class RestorePageViewModel : ObservableObject
             return [];
         }
 
-        var sourceRoot = SelectedSource.RemoteRoot.TrimEnd('/');
         var tasks = new List<RestoreTaskRequest>();
 
         foreach (var item in items)
@@ -205,9 +204,7 @@ public partial class RestorePageViewModel : ObservableObject
             }
 
             var remoteItemPath = (_currentRemotePath.TrimEnd('/') + "/" + relativePath).Replace("\\", "/");
-            var relativeUnderRoot = remoteItemPath.StartsWith(sourceRoot + "/", StringComparison.OrdinalIgnoreCase)
-                ? remoteItemPath[(sourceRoot.Length + 1)..]
-                : relativePath;
+            var relativeUnderRoot = RelativeUnderSourceRoot(remoteItemPath, relativePath);
 
             tasks.Add(new RestoreTaskRequest
             {
@@ -246,12 +243,20 @@ public partial class RestorePageViewModel : ObservableObject
                 {
                     ParentRemote = lastSlash >= 0 ? (currentPath + "/" + normalized[..lastSlash]).TrimEnd('/') : currentPath,
                     FileName = lastSlash >= 0 ? normalized[(lastSlash + 1)..] : normalized,
-                    RelativePath = normalized
+                    RelativePath = RelativeUnderSourceRoot(currentPath + "/" + normalized, normalized)
                 });
             }
         }
 
         return (folderPaths, fileItems);
+    }
+
+    private string RelativeUnderSourceRoot(string remoteItemPath, string relativePath)
+    {
+        var sourceRoot = (SelectedSource?.RemoteRoot ?? string.Empty).TrimEnd('/');
+        return remoteItemPath.StartsWith(sourceRoot + "/", StringComparison.OrdinalIgnoreCase)
+            ? remoteItemPath[(sourceRoot.Length + 1)..]
+            : relativePath;
     }
 
     private bool CanRestoreSelection()
