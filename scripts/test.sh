@@ -16,6 +16,7 @@ PIDS=()
 
 cleanup() {
     for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null || true; done
+    wait "${PIDS[@]}" 2>/dev/null || true
     rm -rf "$RUN"
 }
 trap cleanup EXIT
