@@ -22,6 +22,7 @@ public sealed class DatabaseBackupTests
         StorageFixture.Write(sqlServerData, "shopdb/orders.mdf", "orders table pages");
         Directory.CreateDirectory(Path.Combine(sqlServerData, "hr"));
         Environment.SetEnvironmentVariable("RV_SQLSERVER_DATA", sqlServerData);
+        Environment.SetEnvironmentVariable("RV_SQLSERVER_LOGIN", "sa:" + Password);
     }
 
     private static string Env(string name) => Environment.GetEnvironmentVariable(name)
@@ -45,7 +46,7 @@ public sealed class DatabaseBackupTests
         Port = 1433, Username = "sa", Password = Password, Databases = ["shopdb"], KeepFullChains = keepFullChains, DiffEnabled = true
     };
 
-    private async Task<(string BackupRoot, string Bucket)> SaveSettingsAsync(string? backupRoot = null)
+    private async Task<(string BackupRoot, string Bucket)> SaveSettingsAsync(string? backupRoot = null, string? sqlcmdPath = null)
     {
         var bucket = await CreateVersionedBucketAsync();
         backupRoot ??= TestEnvironment.NewFolder("dbbackup");
@@ -54,7 +55,7 @@ public sealed class DatabaseBackupTests
         {
             Provider = s3.Provider, BucketName = bucket, Endpoint = s3.Endpoint, AccessKey = s3.AccessKey, SecretKey = s3.SecretKey,
             BackupFolders = s3.BackupFolders, EnableDatabaseBackups = true, DatabaseBackupRootPath = backupRoot,
-            MysqldumpPath = Env("RV_TEST_MYSQLDUMP"), PgDumpPath = Env("RV_TEST_PG_DUMP"), SqlcmdPath = Env("RV_TEST_SQLCMD")
+            MysqldumpPath = Env("RV_TEST_MYSQLDUMP"), PgDumpPath = Env("RV_TEST_PG_DUMP"), SqlcmdPath = sqlcmdPath ?? Env("RV_TEST_SQLCMD")
         });
         return (backupRoot, bucket);
     }
@@ -93,7 +94,11 @@ public sealed class DatabaseBackupTests
     [Fact]
     public async Task Discover_lists_the_databases_of_each_server_kind()
     {
-        await SaveSettingsAsync();
+        // sqlcmd behind a script that keeps its command lines, as a process listing shows them.
+        var sqlcmd = Path.Combine(TestEnvironment.NewFolder("sqlcmd"), "sqlcmd");
+        File.WriteAllText(sqlcmd, $"#!/bin/sh\necho \"$*\" >> \"$0.log\"\nexec \"{Env("RV_TEST_SQLCMD")}\" \"$@\"\n");
+        File.SetUnixFileMode(sqlcmd, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await SaveSettingsAsync(sqlcmdPath: sqlcmd);
 
         var mysql = await _service.DiscoverDatabasesAsync(_configPath, MySqlProfile());
         Assert.True(mysql.IsSuccess, mysql.Message);
@@ -106,6 +111,17 @@ public sealed class DatabaseBackupTests
         var sqlServer = await _service.DiscoverDatabasesAsync(_configPath, SqlServerProfile());
         Assert.True(sqlServer.IsSuccess, sqlServer.Message);
         Assert.Equal(["hr", "shopdb"], sqlServer.Databases);
+        Assert.DoesNotContain(Password, File.ReadAllText(sqlcmd + ".log"));
+
+        // A named instance on this machine, while the default instance runs too.
+        var named = TestEnvironment.NewFolder("sqlserver-shop");
+        Directory.CreateDirectory(Path.Combine(named, "payroll"));
+        Environment.SetEnvironmentVariable("RV_SQLSERVER_DATA_SHOP", named);
+        var instanceProfile = SqlServerProfile();
+        instanceProfile.Instance = "SHOP";
+        var instance = await _service.DiscoverDatabasesAsync(_configPath, instanceProfile);
+        Assert.True(instance.IsSuccess, instance.Message);
+        Assert.Equal(["payroll"], instance.Databases);
     }
 
     [Fact]

@@ -424,8 +424,9 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
         using var process = new Process { StartInfo = startInfo };
         process.Start();
 
+        var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         var stdout = await process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+        var stderr = await stderrTask;
         await process.WaitForExitAsync(cancellationToken);
 
         if (process.ExitCode != 0)
@@ -491,8 +492,7 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
             {
                 startInfo.ArgumentList.Add("-U");
                 startInfo.ArgumentList.Add(profile.Username.Trim());
-                startInfo.ArgumentList.Add("-P");
-                startInfo.ArgumentList.Add(profile.Password ?? string.Empty);
+                startInfo.Environment["SQLCMDPASSWORD"] = profile.Password ?? string.Empty;
             }
 
             startInfo.ArgumentList.Add("-Q");
@@ -645,13 +645,14 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
 
         using var process = new Process { StartInfo = startInfo };
         process.Start();
+        var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 
         await using (var output = File.Create(tempPath))
         {
             await process.StandardOutput.BaseStream.CopyToAsync(output, cancellationToken);
         }
 
-        var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+        var stderr = await stderrTask;
         await process.WaitForExitAsync(cancellationToken);
 
         if (process.ExitCode != 0)
@@ -777,8 +778,7 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
             {
                 startInfo.ArgumentList.Add("-U");
                 startInfo.ArgumentList.Add(profile.Username.Trim());
-                startInfo.ArgumentList.Add("-P");
-                startInfo.ArgumentList.Add(profile.Password ?? string.Empty);
+                startInfo.Environment["SQLCMDPASSWORD"] = profile.Password ?? string.Empty;
             }
 
             startInfo.ArgumentList.Add("-Q");
@@ -1269,7 +1269,7 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
 
         if (localNames.Contains(host) || string.Equals(host, machineName, StringComparison.OrdinalIgnoreCase))
         {
-            targets.Add("lpc:localhost");
+            targets.Add(string.IsNullOrWhiteSpace(instance) ? "lpc:localhost" : "lpc:localhost\\" + instance);
         }
 
         if (!string.IsNullOrWhiteSpace(instance))
