@@ -112,6 +112,55 @@ public sealed class RestoreTests
         Assert.Equal(1, tooEarly.FailedCount);
     }
 
+    [Fact]
+    public async Task A_file_deleted_in_the_bucket_lists_no_delete_marker_and_a_later_date_leaves_it_out()
+    {
+        var (config, _) = await BackedUpDocsAsync();
+        await Task.Delay(1100);
+        using (var client = S3Client())
+        {
+            await client.DeleteObjectAsync(config.BucketName, "docs/sub/b.txt");
+        }
+
+        await Task.Delay(1100);
+        var cutoff = DateTime.Now;
+        var root = $"RemoteVault:{config.BucketName}/docs";
+
+        var versions = await new NativeVersionCatalogService().ListVersionsAsync(config, root + "/sub", "b.txt");
+        Assert.False(Assert.Single(versions).IsCurrent);
+
+        var byDate = TestEnvironment.NewFolder("bydate");
+        var asOf = await RestoreByTimestampAsync(TestEnvironment.ConfigStore().ConfigPath, byDate, cutoff, [root + "/sub"], []);
+        Assert.True(asOf.IsSuccess, asOf.Message);
+        Assert.Equal("charlie", File.ReadAllText(Path.Combine(byDate, "sub", "deeper", "c.txt")));
+        Assert.False(File.Exists(Path.Combine(byDate, "sub", "b.txt")));
+    }
+
+    [Fact]
+    public async Task A_blank_remote_name_in_the_settings_restores_folders_to_the_same_places()
+    {
+        var (config, _) = await BackedUpDocsAsync();
+        var configPath = TestEnvironment.ConfigStore().ConfigPath;
+        File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("\"RemoteName\": \"RemoteVault\"", "\"RemoteName\": \"\""));
+        var root = $"RemoteVault:{config.BucketName}/docs";
+
+        var selected = TestEnvironment.NewFolder("restore");
+        var result = await RestoreService().RunAsync(new RestoreOperationRequest
+        {
+            Command = "restore_selected",
+            ConfigPath = configPath,
+            DestinationRoot = selected,
+            Tasks = [new RestoreTaskRequest { RemoteItemPath = root + "/sub", LocalTarget = Path.Combine(selected, "sub"), IsDirectory = true }]
+        });
+        Assert.True(result.IsSuccess, result.Message);
+        Assert.Equal("charlie", File.ReadAllText(Path.Combine(selected, "sub", "deeper", "c.txt")));
+
+        var byDate = TestEnvironment.NewFolder("bydate");
+        var asOf = await RestoreByTimestampAsync(configPath, byDate, DateTime.Now.AddMinutes(1), [root + "/sub"], []);
+        Assert.True(asOf.IsSuccess, asOf.Message);
+        Assert.Equal("charlie", File.ReadAllText(Path.Combine(byDate, "sub", "deeper", "c.txt")));
+    }
+
     // As RestorePage builds it from the browser selection and the picked date.
     private static Task<RestoreOperationResult> RestoreByTimestampAsync(
         string configPath, string destination, DateTime cutoff, IReadOnlyList<string> folders, IReadOnlyList<RestoreTimestampFileItem> files) =>

@@ -37,7 +37,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
                 _ => Fail("Unsupported restore command: " + request.Command, -3)
             };
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Fail(ex.Message, 10);
         }
@@ -69,7 +69,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
                     success += 1;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 failed += 1;
                 Emit(onProgress, "fatal", message: ex.Message);
@@ -149,7 +149,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
                     TryApplyTimestamp(item.LocalTarget, item.DisplayTime);
                     success += 1;
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     failed += 1;
                     Emit(onProgress, "fatal", message: ex.Message);
@@ -170,7 +170,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
                 TryApplyTimestamp(item.LocalTarget, item.DisplayTime);
                 success += 1;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 failed += 1;
                 Emit(onProgress, "fatal", message: ex.Message);
@@ -230,11 +230,14 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
 
     private static string BuildRootRemote(StoredAppConfig config, RestoreBaseEntry? baseEntry)
     {
-        var remoteName = string.IsNullOrWhiteSpace(config.RemoteName) ? "RemoteVault" : config.RemoteName.Trim();
+        var remoteName = RemoteName(config);
         var bucket = config.BucketName.Trim();
         var subFolder = (baseEntry?.SubFolder ?? string.Empty).Trim().Trim('/');
         return string.IsNullOrWhiteSpace(subFolder) ? $"{remoteName}:{bucket}" : $"{remoteName}:{bucket}/{subFolder}";
     }
+
+    private static string RemoteName(StoredAppConfig config) =>
+        string.IsNullOrWhiteSpace(config.RemoteName) ? "RemoteVault" : config.RemoteName.Trim();
 
     private static string BuildRelativePathFromRoot(string rootRemote, string parentRemotePath, string fileName)
     {
@@ -380,9 +383,9 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
         }
         while (page.IsTruncated);
 
-        return grouped.Values.OrderBy(item => item.Key, StringComparer.OrdinalIgnoreCase).Select(item =>
+        return grouped.Values.Where(item => !item.IsDeleteMarker).OrderBy(item => item.Key, StringComparer.OrdinalIgnoreCase).Select(item =>
         {
-            var remote = $"{config.RemoteName}:{bucketName}/{item.Key}";
+            var remote = $"{RemoteName(config)}:{bucketName}/{item.Key}";
             var relative = remote[(rootRemote.TrimEnd('/').Length + 1)..];
             return new SelectedRestoreItem
             {
@@ -413,7 +416,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
 
         return grouped.Values.OrderBy(item => item.Name, StringComparer.OrdinalIgnoreCase).Select(item =>
         {
-            var remote = $"{config.RemoteName}:{containerName}/{item.Name}";
+            var remote = $"{RemoteName(config)}:{containerName}/{item.Name}";
             var relative = remote[(rootRemote.TrimEnd('/').Length + 1)..];
             return new SelectedRestoreItem
             {
@@ -451,12 +454,12 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
         }
         while (page.IsTruncated);
 
-        if (selected is null)
+        if (selected is null || selected.IsDeleteMarker)
             throw new InvalidOperationException($"No version of '{fileName}' exists on or before {cutoff:yyyy-MM-dd HH:mm:ss}.");
 
         return new SelectedRestoreItem
         {
-            RemotePath = $"{config.RemoteName}:{bucketName}/{key}",
+            RemotePath = $"{RemoteName(config)}:{bucketName}/{key}",
             VersionId = selected.VersionId,
             RelativePath = relativePath,
             DisplayTime = selected.LastModified.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"),
@@ -487,7 +490,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
 
         return new SelectedRestoreItem
         {
-            RemotePath = $"{config.RemoteName}:{containerName}/{key}",
+            RemotePath = $"{RemoteName(config)}:{containerName}/{key}",
             VersionId = selected.VersionId,
             RelativePath = relativePath,
             DisplayTime = NativeStorageSupport.FormatModified(selected.Properties.LastModified),
@@ -511,7 +514,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
             foreach (var item in page.S3Objects!)
             {
                 if (!item.Key.EndsWith("/", StringComparison.Ordinal))
-                    results.Add(new SelectedRestoreItem { RemotePath = $"{config.RemoteName}:{bucketName}/{item.Key}", DisplayTime = item.LastModified.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") });
+                    results.Add(new SelectedRestoreItem { RemotePath = $"{RemoteName(config)}:{bucketName}/{item.Key}", DisplayTime = item.LastModified.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") });
             }
             continuation = page.NextContinuationToken;
         }
@@ -528,7 +531,7 @@ public sealed class NativeRestoreExecutionService : IRestoreExecutionService
         var container = NativeStorageSupport.CreateAzureContainerClient(config, containerName);
         var items = new List<SelectedRestoreItem>();
         await foreach (var item in container.GetBlobsAsync(Azure.Storage.Blobs.Models.BlobTraits.None, Azure.Storage.Blobs.Models.BlobStates.None, prefixValue, cancellationToken))
-            items.Add(new SelectedRestoreItem { RemotePath = $"{config.RemoteName}:{containerName}/{item.Name}", DisplayTime = NativeStorageSupport.FormatModified(item.Properties.LastModified) });
+            items.Add(new SelectedRestoreItem { RemotePath = $"{RemoteName(config)}:{containerName}/{item.Name}", DisplayTime = NativeStorageSupport.FormatModified(item.Properties.LastModified) });
         return items;
     }
 

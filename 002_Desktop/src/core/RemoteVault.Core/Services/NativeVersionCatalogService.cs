@@ -52,7 +52,7 @@ public sealed class NativeVersionCatalogService : IVersionCatalogService
                 MaxKeys = 100
             }, cancellationToken);
 
-            foreach (var item in response.Versions.Where(item => string.Equals(item.Key, objectKey, StringComparison.Ordinal)))
+            foreach (var item in response.Versions.Where(item => string.Equals(item.Key, objectKey, StringComparison.Ordinal) && !item.IsDeleteMarker))
             {
                 var dateTime = NativeStorageSupport.FormatModified(item.LastModified);
                 var isCurrent = item.IsLatest;
