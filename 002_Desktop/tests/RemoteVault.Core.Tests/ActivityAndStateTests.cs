@@ -22,7 +22,7 @@ public sealed class ActivityAndStateTests
     }
 
     [Fact]
-    public async Task Damaged_activity_file_asks_for_recovery_and_reset_makes_it_loadable()
+    public async Task Damaged_activity_file_is_kept_until_recovery_and_reset_makes_it_loadable()
     {
         var store = TestEnvironment.OperationHistoryStore();
         Directory.CreateDirectory(BackupStorageLayout.RootDirectory);
@@ -31,6 +31,9 @@ public sealed class ActivityAndStateTests
         var damaged = await store.LoadAsync();
         Assert.True(damaged.NeedsRecovery);
         Assert.Equal(BackupStorageLayout.OperationHistoryPath, damaged.RecoveryFilePath);
+
+        await store.AppendAsync(new OperationHistoryEntry { Summary = "while damaged" });
+        Assert.Equal("garbage, not json", await File.ReadAllTextAsync(BackupStorageLayout.OperationHistoryPath));
 
         await store.ResetAsync();
         await store.AppendAsync(new OperationHistoryEntry { Summary = "after reset" });

@@ -79,6 +79,12 @@ public sealed class OperationHistoryStore : IOperationHistoryStore
     public async Task AppendAsync(OperationHistoryEntry entry, CancellationToken cancellationToken = default)
     {
         var snapshot = await LoadAsync(cancellationToken);
+        if (snapshot.NeedsRecovery)
+        {
+            // Keep the damaged file for the recovery the Home page offers; writing now would replace it.
+            return;
+        }
+
         var entries = snapshot.Entries.ToList();
         var sequence = entries.Count == 0 ? 1 : entries.Max(item => item.Sequence) + 1;
         entries.Add(CloneWithSequence(entry, sequence));
