@@ -49,6 +49,11 @@ public sealed class AppStateService : IAppStateService
             : TimeSpan.FromDays(1);
 
         var next = now.Date + time;
+        while (next - step > now)
+        {
+            next -= step;
+        }
+
         while (next <= now)
         {
             next += step;
