@@ -92,6 +92,7 @@ public sealed class DatabaseBackupTests
     }
 
     [Fact]
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public async Task Discover_lists_the_databases_of_each_server_kind()
     {
         // sqlcmd behind a script that keeps its command lines, as a process listing shows them.
