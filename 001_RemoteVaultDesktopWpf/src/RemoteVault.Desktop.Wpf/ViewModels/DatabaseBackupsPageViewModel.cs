@@ -99,7 +99,7 @@ public partial class DatabaseBackupsPageViewModel : ObservableObject
                 Profiles.Clear();
                 StatusMessage = "Could not load the databases";
                 FooterMessage = result.Message;
-                IsStorageLocked = false;
+                IsStorageLocked = true;
                 return;
             }
 
