@@ -425,6 +425,7 @@ public partial class RestorePageViewModel : ObservableObject
             return;
         }
 
+        var source = SelectedSource;
         IsBusy = true;
         RefreshCommand.NotifyCanExecuteChanged();
         UpCommand.NotifyCanExecuteChanged();
@@ -437,6 +438,11 @@ public partial class RestorePageViewModel : ObservableObject
             var entries = await _remoteBrowserService.ListAsync(_storedConfig, remotePath);
             DispatchToUi(() =>
             {
+                if (source != SelectedSource)
+                {
+                    return;
+                }
+
                 BrowserItems.Clear();
                 foreach (var entry in entries)
                 {
@@ -470,7 +476,14 @@ public partial class RestorePageViewModel : ObservableObject
         {
             DispatchToUi(() =>
             {
+                if (source != SelectedSource)
+                {
+                    return;
+                }
+
                 BrowserItems.Clear();
+                _currentRemotePath = remotePath.Trim();
+                RemotePath = _currentRemotePath;
                 StatusMessage = "Could not load the backed-up files.";
                 FooterMessage = ex.Message;
                 RefreshCommand.NotifyCanExecuteChanged();
