@@ -720,7 +720,10 @@ public partial class SettingsPageViewModel : ObservableObject
                 DatabaseBackupRootPath = DatabaseBackupRootPath.Trim(),
                 MysqldumpPath = MysqldumpPath.Trim(),
                 PgDumpPath = PgDumpPath.Trim(),
-                SqlcmdPath = SqlcmdPath.Trim()
+                SqlcmdPath = SqlcmdPath.Trim(),
+                DatabaseBackupSchedule = BuildLegacyDatabaseSchedule(),
+                DatabaseFullBackupSchedule = BuildDatabaseSchedule(EnableDatabaseFullBackupSchedule && EnableDatabaseBackups, SelectedDatabaseFullBackupFrequency, DatabaseFullBackupTimeText, SelectedDatabaseFullBackupWeekday, SelectedDatabaseFullBackupMonthDay, backupType: "full"),
+                DatabaseDiffBackupSchedule = BuildDatabaseSchedule(EnableDatabaseDiffBackupSchedule && EnableDatabaseBackups, SelectedDatabaseDiffBackupFrequency, DatabaseDiffBackupTimeText, SelectedDatabaseDiffBackupWeekday, SelectedDatabaseDiffBackupMonthDay, backupType: "diff")
             }
             : new StoredAppConfig
             {
