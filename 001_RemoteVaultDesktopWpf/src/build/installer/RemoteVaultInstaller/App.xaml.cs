@@ -266,14 +266,20 @@ namespace RemoteVault.Desktop.WPF
                 {
                     var relative = Path.GetRelativePath(sourceDir, filePath);
                     var destFile = Path.Combine(destDir, relative);
-                    if (!File.Exists(destFile))
+                    try
                     {
-                        var dir = Path.GetDirectoryName(destFile);
-                        if (!string.IsNullOrWhiteSpace(dir))
+                        if (!File.Exists(destFile))
                         {
-                            Directory.CreateDirectory(dir);
+                            var dir = Path.GetDirectoryName(destFile);
+                            if (!string.IsNullOrWhiteSpace(dir))
+                            {
+                                Directory.CreateDirectory(dir);
+                            }
+                            File.Copy(filePath, destFile, overwrite: false);
                         }
-                        File.Copy(filePath, destFile, overwrite: false);
+                    }
+                    catch
+                    {
                     }
                 }
             }
