@@ -177,7 +177,7 @@ namespace RemoteVault.Desktop.WPF.Views
                     Command = "restore_by_timestamp",
                     ConfigPath = ViewModel.ConfigPath,
                     DestinationRoot = ViewModel.DestinationFolder,
-                    CutoffTimestamp = pickedDate.Value.ToString("yyyy-MM-ddTHH:mm:ss"),
+                    CutoffTimestamp = pickedDate.Value.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                     FolderRemotes = selection.Item1,
                     FileItems = selection.Item2,
                     BaseEntry = baseEntry
