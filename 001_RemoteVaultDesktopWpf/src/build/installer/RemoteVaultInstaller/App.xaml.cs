@@ -266,21 +266,7 @@ namespace RemoteVault.Desktop.WPF
                 {
                     var relative = Path.GetRelativePath(sourceDir, filePath);
                     var destFile = Path.Combine(destDir, relative);
-                    try
-                    {
-                        if (!File.Exists(destFile))
-                        {
-                            var dir = Path.GetDirectoryName(destFile);
-                            if (!string.IsNullOrWhiteSpace(dir))
-                            {
-                                Directory.CreateDirectory(dir);
-                            }
-                            File.Copy(filePath, destFile, overwrite: false);
-                        }
-                    }
-                    catch
-                    {
-                    }
+                    TryMigrateFile(filePath, destFile);
                 }
             }
             catch
