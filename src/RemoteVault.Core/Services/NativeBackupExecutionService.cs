@@ -184,8 +184,8 @@ public sealed class NativeBackupExecutionService : IBackupExecutionService
 
             if (resolvedFiles.Count > 0)
             {
-                using var manifestMutationStore = new NativeBackupManifestStore(scanResult.ManifestPath);
-                manifestMutationStore.MarkUploadedMany(resolvedFiles.Select(file => new ManifestUploadedRow
+                using var manifestStore = new NativeBackupManifestStore(scanResult.ManifestPath);
+                manifestStore.MarkUploadedMany(resolvedFiles.Select(file => new ManifestUploadedRow
                 {
                     RelativePath = file.RelativePath,
                     Size = file.Size,
@@ -517,7 +517,7 @@ public sealed class NativeBackupExecutionService : IBackupExecutionService
 
                 var remoteHash = properties.Value.ContentHash;
                 if (remoteHash is { Length: > 0 } &&
-                    string.Equals(Convert.ToHexString(properties.Value.ContentHash), localMd5, StringComparison.OrdinalIgnoreCase))
+                    string.Equals(Convert.ToHexString(remoteHash), localMd5, StringComparison.OrdinalIgnoreCase))
                 {
                     return false;
                 }

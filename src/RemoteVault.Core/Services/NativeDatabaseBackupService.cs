@@ -589,14 +589,14 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
             throw new InvalidOperationException("No local FULL backup found for db=" + dbName + ". Please run a FULL backup first.");
         }
 
-        var stagingDirHasher = Path.Combine(destinationDir, "_staging");
-        Directory.CreateDirectory(stagingDirHasher);
+        var stagingDir = Path.Combine(destinationDir, "_staging");
+        Directory.CreateDirectory(stagingDir);
 
         string tempBackupPath = (profile.DbType ?? string.Empty).Trim().ToLowerInvariant() switch
         {
-            "mysql" => await RunMySqlDumpAsync(profile, dbName, stagingDirHasher, cancellationToken),
-            "postgres" => await RunPostgresDumpAsync(profile, dbName, stagingDirHasher, cancellationToken),
-            _ => await RunMsSqlBackupAsync(profile, dbName, stagingDirHasher, backupType, cancellationToken)
+            "mysql" => await RunMySqlDumpAsync(profile, dbName, stagingDir, cancellationToken),
+            "postgres" => await RunPostgresDumpAsync(profile, dbName, stagingDir, cancellationToken),
+            _ => await RunMsSqlBackupAsync(profile, dbName, stagingDir, backupType, cancellationToken)
         };
 
         var stamp = DateTime.Now.ToString("yyyy-MM-dd-HHmmss");
@@ -830,7 +830,6 @@ public sealed class NativeDatabaseBackupService : IDatabaseBackupService
             await output.FlushAsync(cancellationToken);
         }
 
-        new FileInfo(finalPath).Refresh();
         TryDelete(sourcePath);
         TryDeleteEmptyDirectory(Path.GetDirectoryName(sourcePath));
         EnsureFileExistsAndNotZero(finalPath, "Compressed artifact is empty.");

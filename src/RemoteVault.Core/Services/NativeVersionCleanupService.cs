@@ -257,7 +257,7 @@ public sealed class NativeVersionCleanupService : IVersionCleanupService
 
             foreach (var version in toDelete)
             {
-                var size = Convert.ToInt64(version.Size);
+                var size = version.Size;
 
                 if (preview)
                 {
