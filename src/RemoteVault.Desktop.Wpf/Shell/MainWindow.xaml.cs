@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using Microsoft.Extensions.DependencyInjection;
 using RemoteVault.Core.Services;
 using RemoteVault.Desktop.WPF.ViewModels;
 using RemoteVault.Desktop.WPF.Views;
@@ -49,7 +50,7 @@ public partial class MainWindow : Window
 
     public async Task RefreshDatabaseNavigationVisibilityAsync()
     {
-        var configStore = App.Services.GetService(typeof(IAppConfigStore)) as IAppConfigStore;
+        var configStore = App.Services.GetService<IAppConfigStore>();
         var config = configStore is null ? null : await configStore.LoadAsync();
         SetDatabaseNavigationVisibility(config?.EnableDatabaseBackups ?? false);
     }

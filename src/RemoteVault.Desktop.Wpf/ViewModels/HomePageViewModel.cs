@@ -208,7 +208,7 @@ public partial class HomePageViewModel : ObservableObject
             ("Reminder", "If you rotate your storage keys, update them in Settings before the next scheduled backup."),
             ("Did you know", "Older versions of a file can be restored from the Restore page with the Versions button.")
         };
-        var pick = motds[Math.Abs(DateTime.Today.DayOfYear) % motds.Length];
+        var pick = motds[DateTime.Today.DayOfYear % motds.Length];
         MotdTitle = pick.Item1;
         MotdMessage = pick.Item2;
     }

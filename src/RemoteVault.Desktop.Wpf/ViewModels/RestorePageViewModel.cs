@@ -369,7 +369,7 @@ public partial class RestorePageViewModel : ObservableObject
             return;
         }
 
-        string sqlBackupRoot = NativeDatabaseBackupService.ResolveDatabaseBackupRoot(stored, ConfigPath);
+        string databaseBackupRoot = NativeDatabaseBackupService.ResolveDatabaseBackupRoot(stored, ConfigPath);
 
         foreach (DatabaseBackupProfilePayload profile in loaded.Profiles)
         {
@@ -379,7 +379,7 @@ public partial class RestorePageViewModel : ObservableObject
             }
 
             string safeProfileName = BuildSafeProfileFolderName(profile.Name);
-            string localPath = Path.Combine(sqlBackupRoot, safeProfileName);
+            string localPath = Path.Combine(databaseBackupRoot, safeProfileName);
             string remoteSubfolder = $"dbbackup/{safeProfileName}";
 
             SourceOptions.Add(new RestoreSourceOption
@@ -462,8 +462,8 @@ public partial class RestorePageViewModel : ObservableObject
                 _currentRemotePath = remotePath.Trim();
                 RemotePath = _currentRemotePath;
                 SelectedBrowserItem = BrowserItems.FirstOrDefault();
-                var backupFolderCount = BrowserItems.Count(i => i.IsDirectory);
-                StatusMessage = $"Loaded {backupFolderCount} folder(s), {BrowserItems.Count - backupFolderCount} file(s) from {_currentRemotePath}.";
+                var folderCount = BrowserItems.Count(i => i.IsDirectory);
+                StatusMessage = $"Loaded {folderCount} folder(s), {BrowserItems.Count - folderCount} file(s) from {_currentRemotePath}.";
                 FooterMessage = StatusMessage;
                 RefreshCommand.NotifyCanExecuteChanged();
                 UpCommand.NotifyCanExecuteChanged();

@@ -9,8 +9,8 @@ namespace RemoteVault.Desktop.WPF.ViewModels;
 
 public partial class SettingsPageViewModel : ObservableObject
 {
-    private const int MinimumKeepDefault = 5;
-    private const int MaximumKeepDefault = 100;
+    private const int MinimumKeepDefault = NativeVersionCleanupService.MinimumKeep;
+    private const int MaximumKeepDefault = NativeVersionCleanupService.MaximumKeep;
 
     private readonly IAppConfigStore _localConfigService;
     private readonly IProviderCatalog _providerCatalog;

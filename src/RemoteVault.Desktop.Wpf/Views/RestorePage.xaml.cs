@@ -178,8 +178,8 @@ namespace RemoteVault.Desktop.WPF.Views
                     ConfigPath = ViewModel.ConfigPath,
                     DestinationRoot = ViewModel.DestinationFolder,
                     CutoffTimestamp = pickedDate.Value.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
-                    FolderRemotes = selection.Item1,
-                    FileItems = selection.Item2,
+                    FolderRemotes = selection.FolderRemotePaths,
+                    FileItems = selection.FileItems,
                     BaseEntry = baseEntry
                 };
 
