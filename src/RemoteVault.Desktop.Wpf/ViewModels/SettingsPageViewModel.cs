@@ -371,7 +371,7 @@ public partial class SettingsPageViewModel : ObservableObject
         OnPropertyChanged(nameof(DatabaseBackupRootProblemVisibility));
     }
 
-    partial void OnSelectedFileBackupFrequencyChanged(ScheduleFrequencyOption value)
+    partial void OnSelectedFileBackupFrequencyChanged(ScheduleFrequencyOption? value)
     {
         OnPropertyChanged(nameof(IsFileBackupDailySchedule));
     }
